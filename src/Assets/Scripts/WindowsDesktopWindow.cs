@@ -33,7 +33,8 @@ namespace MakomoDesktop
 
         public bool TryGetCursorPosition(out Vector2 position)
         {
-            position = new Vector2(Cursor.Position.X, Cursor.Position.Y);
+            var cursor = Cursor.Position;
+            position = new Vector2(cursor.X, cursor.Y);
             return true;
         }
 
