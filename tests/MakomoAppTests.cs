@@ -114,6 +114,7 @@ public sealed class MakomoAppTests
     {
         File.WriteAllText("text.png", "not a png");
         var window = Start("character.showSample=0\ncharacter.imagePath=" + name);
+        Assert.Equal(720, window.Height);
         window.Location = new Point(220, 140);
         Feed("KeyDown", new KeyEventArgs(Keys.Escape));
         Assert.True(window.IsDisposed);

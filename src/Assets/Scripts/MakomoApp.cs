@@ -228,7 +228,7 @@ namespace MakomoDesktop
                 return;
             }
 
-            _character.sprite = _settings.showSample ? _sampleSprite : _customSprite;
+            _character.sprite = _settings.showSample || _customSprite == null ? _sampleSprite : _customSprite;
             _character.enabled = false;
             ResizeWindowToCharacter();
         }
