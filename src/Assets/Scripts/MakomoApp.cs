@@ -126,8 +126,7 @@ namespace MakomoDesktop
             float wheel = Input.mouseScrollDelta.y;
             if (Mathf.Abs(wheel) > 0.01f)
             {
-                float nextScale = Mathf.Clamp(_settings.scale + wheel * 0.06f, MinScale, MaxScale);
-                _settings.scale = nextScale;
+                _settings.scale = Mathf.Clamp(_settings.scale + wheel * 0.06f, MinScale, MaxScale);
                 ResizeWindowToCharacter();
                 SaveSettings();
             }
@@ -253,8 +252,7 @@ namespace MakomoDesktop
             }
             else if (command >= 50 && command <= 150)
             {
-                float nextScale = command / 100f;
-                _settings.scale = nextScale;
+                _settings.scale = command / 100f;
                 ResizeWindowToCharacter();
                 SaveSettings();
             }
